@@ -72,6 +72,7 @@ namespace Ixririo.Lib
 
 			if (already)
 				return;
+			already = true;
 
 			// ダイアログを表示
 			message = "エラーが発生しました。アプリケーションを終了します。\r\n\r\n" + message;

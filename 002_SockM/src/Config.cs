@@ -8,6 +8,8 @@ namespace SockM
 	{
 		public string toAddr = "localhost";
 		public int toPort;
+		/// <summary>Client only: the local port whose connections are tunnelled.</summary>
+		public int listenPort;
 		public int serverPort = 11280;
 		public string serverAddr;
 		public int closeDetectionTimeout = 2 * 60 * 1000;

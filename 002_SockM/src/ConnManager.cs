@@ -216,8 +216,11 @@ namespace SockM
 					initMsg = Message.CreateMsgInit(clientId);
 				}
 				SendMessage(initMsg);
-				
-				
+
+				if (isReconn)
+				{
+					ResendMessages();
+				}
 			}
 			if (logger.IsDebugEnabled) logger.Debug("EXIT : ");
 		}
@@ -242,13 +245,7 @@ namespace SockM
 
 				if (isReconn)
 				{
-					// Resends every unacknowledged message in original order. They were already
-					// buffered, so SendMessageWithoutBuf keeps them from being added to msgList
-					// twice.
-					foreach (var msg in msgList)
-					{
-						SendMessageWithoutBuf(msg);
-					}
+					ResendMessages();
 				}
 				else
 				{
@@ -345,7 +342,7 @@ namespace SockM
 							SocketUtil.CloseSocket(sock);
 
 							var msgClose = Message.CreateMsgSockClose(sockId);
-							SendMessage(msg);
+							SendMessage(msgClose);
 							break;
 						}
 
@@ -453,15 +450,28 @@ namespace SockM
 			}
 		}
 
+		void ResendMessages()
+		{
+			// Resends every unacknowledged message in original order. They were already
+			// buffered, so SendMessageWithoutBuf keeps them from being added to msgList
+			// twice.
+			foreach (var msg in msgList)
+			{
+				SendMessageWithoutBuf(msg);
+			}
+		}
+
 		void CloseConnMsg()
 		{
 			if (logger.IsDebugEnabled) logger.Debug("ENTER : ");
 
 			if (connMsg != null)
 			{
-				connMsg.Close();
+				// Cleared first: the closed callback may reconnect the client and set a new one.
+				var closing = connMsg;
 				connMsg = null;
 				timeClose = DateTime.Now;
+				closing.Close();
 			}
 			
 			if (logger.IsDebugEnabled) logger.Debug("EXIT : ");
