@@ -18,6 +18,7 @@ namespace Tests
 	public class SockMTest : IDisposable
 	{
 		readonly List<Process> processes = new List<Process>();
+		readonly List<string> inis = new List<string>();
 		readonly TcpListener target = new TcpListener(IPAddress.Loopback, 0);
 
 		public SockMTest()
@@ -33,6 +34,7 @@ namespace Tests
 				process.WaitForExit();
 			}
 			target.Stop();
+			inis.ForEach(File.Delete);
 		}
 
 		static int FreePort()
@@ -47,6 +49,7 @@ namespace Tests
 		void Start(string mode, int serverPort, int toPort, int listenPort)
 		{
 			var ini = Path.GetTempFileName();
+			inis.Add(ini);
 			File.WriteAllText(ini, "[Config]\nserverAddr=127.0.0.1\nserverPort=" + serverPort + "\ntoAddr=127.0.0.1\ntoPort=" + toPort
 				+ "\nlistenPort=" + listenPort + "\nconnectRetryInterval=200\n");
 			var exe = typeof(Config).Assembly.Location;
@@ -160,7 +163,7 @@ namespace Tests
 				Expect(local, "down1");
 
 				// Both ends send ALIVE every 5 seconds: let one acknowledge what went through.
-				Thread.Sleep(6000);
+				Thread.Sleep(7000);
 
 				relay.Cut(() =>
 				{
