@@ -148,7 +148,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void BytesWrittenWhileLinkIsCutArriveAfterReconnect()
+		public void BytesWrittenWhileLinkIsCutArriveOnceAfterReconnect()
 		{
 			var serverPort = FreePort();
 			using (var relay = new Relay(serverPort))
@@ -157,14 +157,15 @@ namespace Tests
 
 				var local = ConnectLocal(localPort);
 				var remote = AcceptTarget();
-				Send(local, "up1");
-				Expect(remote, "up1");
 				Send(remote, "down1");
 				Expect(local, "down1");
 
 				// Both ends send ALIVE every 5 seconds: let one acknowledge what went through.
 				Thread.Sleep(7000);
 
+				// Not yet acknowledged when the link is cut, so it is resent: the server skips it.
+				Send(local, "up1");
+				Expect(remote, "up1");
 				relay.Cut(() =>
 				{
 					Send(local, "up2");

@@ -35,6 +35,7 @@ namespace SockM
 		DateTime timeClose = DateTime.Now;
 		DateTime timeLastRecv = DateTime.Now;
 		long msgIdDone = -1;
+		long msgIdLast = -1;
 
 		public ConnManager(Config config, long clientId)
 		{
@@ -324,6 +325,15 @@ namespace SockM
 					logger.Debug("RecvMsg : " + msg.GetLoggingStr());
 				}
 
+				// - skip a retry-type message resent after a reconnect but already processed; only
+				// the server skips, as a client can't tell a resumed server from a restarted one,
+				// whose ids start again
+				if (!isClient && msg.IsTypeRetry() && msg.id <= msgIdLast)
+				{
+					this.msgIdDone = msg.id;
+					return;
+				}
+
 				switch (msg.type)
 				{
 					// - open connection
@@ -423,6 +433,7 @@ namespace SockM
 				if (msg.IsTypeRetry())
 				{
 					this.msgIdDone = msg.id;
+					this.msgIdLast = msg.id;
 				}
 			}
 		}
@@ -493,6 +504,7 @@ namespace SockM
 			id2ConnSock.Clear();
 
 			msgList.Clear();
+			msgIdLast = -1;
 
 			if (logger.IsDebugEnabled) logger.Debug("EXIT : ");
 		}

@@ -60,8 +60,10 @@ public class Cti
 			else
 				portReader = new CtiPortReader(portName, this);
 
-			if (!portReader.OpenAndCheck())
+			if (!portReader.OpenAndCheck()) {
+				portReader.Dispose();
 				return false;
+			}
 
 			port2Reader[portName] = portReader;
 			return true;
@@ -123,7 +125,9 @@ public class Cti
 	// 切断通知
 	internal void notifyClosed(String portName)
 	{
-		port2Reader.Remove(portName);
+		lock (port2Reader) {
+			port2Reader.Remove(portName);
+		}
 		if (closed != null)
 			closed(portName);
 	}
@@ -163,6 +167,8 @@ public class Cti
 						if (newPortReader.TryOpen()) {
 							portReader.Dispose();
 							port2Reader[port] = newPortReader;
+						} else {
+							newPortReader.Dispose();
 						}
 					}
 				}
