@@ -41,8 +41,8 @@ public class ConfigReader
             }
             else if (t.IsAssignableFrom(typeof(int)))
             {
-                int strVal = Convert.ToInt32(f.GetValue(obj));
-                int val = getPropertyInt(app, f.Name, path, strVal);
+                int intVal = Convert.ToInt32(f.GetValue(obj));
+                int val = getPropertyInt(app, f.Name, path, intVal);
                 f.SetValue(obj, val);
             }
             else if (t.IsAssignableFrom(typeof(Boolean)))

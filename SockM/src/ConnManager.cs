@@ -185,7 +185,7 @@ namespace SockM
 
 		public bool IsConnecting()
 		{
-			return !(connMsg==null);
+			return connMsg != null;
 		}
 
 		public void SetConnMsgForClient(Socket sock, long clientId)
@@ -365,10 +365,10 @@ namespace SockM
 					case Message.TYPE_SOCK_CLOSE:
 					{
 						var sockId = msg.intData[0];
-						var sockData = DictUtil.GetValue(id2ConnSock, sockId);
-						if (sockData != null)
+						var connSock = DictUtil.GetValue(id2ConnSock, sockId);
+						if (connSock != null)
 						{
-							sockData.Close();
+							connSock.Close();
 						}
 						break;
 					}
@@ -377,10 +377,10 @@ namespace SockM
 					case Message.TYPE_DATA:
 					{
 						var sockId = msg.intData[0];
-						var sockData = DictUtil.GetValue(id2ConnSock, sockId);
-						if (sockData != null)
+						var connSock = DictUtil.GetValue(id2ConnSock, sockId);
+						if (connSock != null)
 						{
-							sockData.SendData(msg.data, 0, msg.data.Length);
+							connSock.SendData(msg.data, 0, msg.data.Length);
 						}
 						else
 						{
